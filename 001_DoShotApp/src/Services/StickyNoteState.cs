@@ -1,0 +1,10 @@
+namespace DoShot.App.Services;
+
+/// <summary>
+/// Notes are either Active or Archived, and there is no third state.
+/// </summary>
+public enum StickyNoteState
+{
+    Active,
+    Archived
+}
