@@ -148,12 +148,11 @@ public sealed partial class AlarmManagerWindow : Window
         MouseLeftButtonDown += (_, e) =>
         {
             // A left press on a button, text box, or tagged interactive Border must not start
-            // DragMove. Otherwise that click would be swallowed by the drag. The "fromNow" tag is
-            // not in this list.
+            // DragMove. Otherwise that click would be swallowed by the drag.
             if (e.OriginalSource is DependencyObject src
                 && (FindAncestor<Button>(src) is not null
                     || FindAncestor<TextBox>(src) is not null
-                    || FindAncestor<Border>(src) is { Tag: "radio" or "field" or "toggle" or "delete" or "chip" or "skip" or "restart" }))
+                    || FindAncestor<Border>(src) is { Tag: "radio" or "field" or "toggle" or "delete" or "chip" or "skip" or "restart" or "fromNow" }))
                 return;
             // DragMove throws when the left button is no longer down, so failures are ignored.
             try { DragMove(); } catch { /* 最大化等状态下 DragMove 可能失败 */ }
