@@ -1,0 +1,464 @@
+using System.ComponentModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using DoShot.App.Services;
+
+namespace DoShot.App.Views;
+
+/// <summary>
+/// One sticky note: editable text plus one pasted image (Ctrl+V). Text, position and size are
+/// saved through StickyNoteManager.Upsert after a short pause; closing follows the
+/// ask / archive / close preference. A note opened from the archive closes without asking and
+/// offers 恢复.
+/// </summary>
+public sealed class StickyNoteWindow : Window
+{
+    private readonly StickyNoteItem _item;
+    private readonly StickyNoteManager _manager;
+    private readonly DispatcherTimer _saveTimer;
+    private readonly TextBox _text;
+    private readonly Image _image;
+    private readonly TextBlock _title;
+    private readonly Button _restore;
+
+    /// <summary>Set once the close has been decided, so OnClosing does not ask again.</summary>
+    private bool _closeDecided;
+
+    /// <summary>Set after a delete; from then on nothing is upserted, or the note would come back.</summary>
+    private bool _deleted;
+
+    public StickyNoteWindow(StickyNoteItem item, StickyNoteManager manager)
+    {
+        _item = item;
+        _manager = manager;
+
+        Title = "便签";
+        Width = item.Width > 0 ? item.Width : 280;
+        Height = item.Height > 0 ? item.Height : 240;
+        MinWidth = 200;
+        MinHeight = 160;
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Topmost = true;
+        ShowInTaskbar = false;
+        ResizeMode = ResizeMode.CanResizeWithGrip;
+        if (double.IsFinite(item.Left) && double.IsFinite(item.Top))
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Left = item.Left;
+            Top = item.Top;
+        }
+        else
+        {
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        }
+
+        var card = new Border
+        {
+            Background = Brushes.White,
+            CornerRadius = new CornerRadius(14),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
+            BorderThickness = new Thickness(1),
+            Margin = new Thickness(8),
+            Effect = new System.Windows.Media.Effects.DropShadowEffect
+            {
+                Color = Colors.Black,
+                BlurRadius = 22,
+                ShadowDepth = 0,
+                Opacity = 0.18
+            }
+        };
+        var root = new DockPanel { Margin = new Thickness(12, 10, 12, 10) };
+        card.Child = root;
+        Content = card;
+
+        // Header: title, then 恢复 (archived notes only), delete and close.
+        var header = new Grid { Margin = new Thickness(0, 0, 0, 6), Background = Brushes.Transparent };
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        _title = new TextBlock
+        {
+            FontSize = 15,
+            FontWeight = FontWeights.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
+            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
+        };
+        header.Children.Add(_title);
+
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        _restore = FlatBtn("恢复", 48, Color.FromRgb(39, 217, 208), Color.FromRgb(5, 59, 56));
+        _restore.ToolTip = "恢复为激活便签";
+        _restore.Margin = new Thickness(0, 0, 6, 0);
+        _restore.Click += (_, _) =>
+        {
+            _manager.RestoreActive(_item.Id);
+            UpdateStateView();
+        };
+        var delete = FlatBtn("\uE74D", 28, Color.FromRgb(244, 246, 248), Color.FromRgb(226, 75, 75));
+        delete.FontFamily = new FontFamily("Segoe MDL2 Assets");
+        delete.ToolTip = "删除便签";
+        delete.Margin = new Thickness(0, 0, 6, 0);
+        delete.Click += (_, _) => DeleteWithConfirm();
+        var close = FlatBtn("✕", 28, Color.FromRgb(244, 246, 248), Color.FromRgb(107, 115, 124));
+        close.Click += (_, _) => Close();
+        buttons.Children.Add(_restore);
+        buttons.Children.Add(delete);
+        buttons.Children.Add(close);
+        Grid.SetColumn(buttons, 1);
+        header.Children.Add(buttons);
+        header.MouseLeftButtonDown += (_, e) =>
+        {
+            if (e.OriginalSource is DependencyObject o && FindAncestor<Button>(o) is not null)
+                return;
+            try
+            {
+                // DragMove throws if the left button is no longer down; that case is ignored.
+                DragMove();
+            }
+            catch
+            {
+                // ignore
+            }
+        };
+        DockPanel.SetDock(header, Dock.Top);
+        root.Children.Add(header);
+
+        var hint = new TextBlock
+        {
+            Text = $"Ctrl+V 粘贴图片  ·  创建 {item.CreatedAtLocal:yyyy-MM-dd HH:mm}",
+            FontSize = 11,
+            Margin = new Thickness(0, 6, 0, 0),
+            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124))
+        };
+        DockPanel.SetDock(hint, Dock.Bottom);
+        root.Children.Add(hint);
+
+        _image = new Image
+        {
+            Stretch = Stretch.Uniform,
+            MaxHeight = 140,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(0, 0, 0, 8),
+            Visibility = Visibility.Collapsed
+        };
+        DockPanel.SetDock(_image, Dock.Top);
+        root.Children.Add(_image);
+
+        _text = new TextBox
+        {
+            Text = item.Text ?? "",
+            AcceptsReturn = true,
+            AcceptsTab = true,
+            TextWrapping = TextWrapping.Wrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            FontSize = 13,
+            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
+            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
+        };
+        root.Children.Add(_text);
+
+        _saveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+        _saveTimer.Tick += (_, _) => SaveNow();
+
+        // Handlers are attached after the initial values are set, so opening a note saves nothing.
+        _text.TextChanged += (_, _) =>
+        {
+            _item.Text = _text.Text;
+            ScheduleSave();
+        };
+        LocationChanged += (_, _) => ScheduleSave();
+        SizeChanged += (_, _) => ScheduleSave();
+        PreviewKeyDown += OnPreviewKeyDown;
+        Loaded += (_, _) => _text.Focus();
+
+        ShowImage();
+        UpdateStateView();
+    }
+
+    /// <summary>
+    /// Used by CloseAllVisible: saves and closes with no prompt; the note stays active so
+    /// ShowAllActive can reopen it.
+    /// </summary>
+    public void RequestCloseFromManager(bool quiet)
+    {
+        if (quiet)
+        {
+            SaveNow();
+            _closeDecided = true;
+        }
+
+        Close();
+    }
+
+    /// <summary>
+    /// Called by StickyNoteManager.Delete after the note is gone: closes with no prompt and no Upsert.
+    /// </summary>
+    public void ForceCloseWithoutPrompt()
+    {
+        _deleted = true;
+        _closeDecided = true;
+        _saveTimer.Stop();
+        Close();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (e.Cancel || _closeDecided)
+            return;
+
+        // A note opened from the archive stays archived and closes without asking.
+        if (_item.State == StickyNoteState.Archived)
+        {
+            SaveNow();
+            _closeDecided = true;
+            return;
+        }
+
+        var action = _manager.CloseActionPreference;
+        if (action != "archive" && action != "close")
+            action = AskCloseAction();
+        if (action == null)
+        {
+            e.Cancel = true;
+            return;
+        }
+
+        SaveNow();
+        if (action == "archive")
+            _manager.MarkArchived(_item.Id);
+        else
+            _manager.HideWindow(_item.Id);
+        _closeDecided = true;
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _saveTimer.Stop();
+        base.OnClosed(e);
+    }
+
+    private void ScheduleSave()
+    {
+        if (_deleted || !IsLoaded)
+            return;
+        // Restarting the timer on every change saves once, 600 ms after the last edit or move.
+        _saveTimer.Stop();
+        _saveTimer.Start();
+    }
+
+    private void SaveNow()
+    {
+        _saveTimer.Stop();
+        if (_deleted)
+            return;
+        if (IsLoaded && WindowState == WindowState.Normal)
+        {
+            _item.Left = Left;
+            _item.Top = Top;
+            _item.Width = ActualWidth;
+            _item.Height = ActualHeight;
+        }
+
+        _item.Text = _text.Text;
+        _manager.Upsert(_item);
+    }
+
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.V || (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+            return;
+        // Without an image on the clipboard the key goes on to the text box, which pastes text.
+        var relative = _manager.SaveImageFromClipboard(_item.Id);
+        if (relative == null)
+            return;
+        e.Handled = true;
+        _item.ImagePath = relative;
+        ShowImage();
+        SaveNow();
+    }
+
+    private void ShowImage()
+    {
+        var path = StickyNoteStore.AbsoluteImagePath(_item.ImagePath ?? "");
+        if (path.Length == 0 || !File.Exists(path))
+        {
+            _image.Source = null;
+            _image.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        try
+        {
+            // OnLoad reads the file now, so the PNG is not kept locked while the note is open.
+            var bmp = new BitmapImage();
+            bmp.BeginInit();
+            bmp.CacheOption = BitmapCacheOption.OnLoad;
+            bmp.UriSource = new Uri(path);
+            bmp.EndInit();
+            bmp.Freeze();
+            _image.Source = bmp;
+            _image.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("StickyNote image: " + ex.Message);
+            _image.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    private void UpdateStateView()
+    {
+        var archived = _item.State == StickyNoteState.Archived;
+        _title.Text = archived ? "便签（已归档）" : "便签";
+        _restore.Visibility = archived ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void DeleteWithConfirm()
+    {
+        if (WindowFrontHelper.ShowMessage(this, "确定删除这条便签吗？此操作不可恢复。", "DoShot 便签",
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            return;
+        // Delete calls back ForceCloseWithoutPrompt.
+        _manager.Delete(_item.Id);
+    }
+
+    /// <summary>
+    /// The "ask" prompt: returns "archive", "close", or null for cancel. With 记住我的选择 ticked
+    /// the choice becomes the close preference.
+    /// </summary>
+    private string? AskCloseAction()
+    {
+        string? result = null;
+        var dlg = new Window
+        {
+            Title = "关闭便签",
+            Width = 340,
+            SizeToContent = SizeToContent.Height,
+            WindowStyle = WindowStyle.None,
+            AllowsTransparency = true,
+            Background = Brushes.Transparent,
+            ResizeMode = ResizeMode.NoResize
+        };
+        var card = new Border
+        {
+            Background = Brushes.White,
+            CornerRadius = new CornerRadius(14),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
+            BorderThickness = new Thickness(1),
+            Margin = new Thickness(8),
+            Padding = new Thickness(16, 14, 16, 14),
+            Effect = new System.Windows.Media.Effects.DropShadowEffect
+            {
+                Color = Colors.Black,
+                BlurRadius = 22,
+                ShadowDepth = 0,
+                Opacity = 0.18
+            }
+        };
+        var sp = new StackPanel();
+        sp.Children.Add(new TextBlock
+        {
+            Text = "关闭便签",
+            FontSize = 15,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
+            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
+        });
+        sp.Children.Add(new TextBlock
+        {
+            Text = "归档后可在「已归档便签」中查看；仅关闭则保留为激活便签，可通过「显示所有便签」再次打开。",
+            FontSize = 13,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124)),
+            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
+        });
+        var remember = new CheckBox
+        {
+            Content = "记住我的选择",
+            FontSize = 12,
+            Margin = new Thickness(0, 10, 0, 0),
+            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124))
+        };
+        sp.Children.Add(remember);
+
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 14, 0, 0)
+        };
+        void Add(string text, string? value, Color bg, Color fg)
+        {
+            var b = FlatBtn(text, 72, bg, fg);
+            b.Height = 32;
+            b.FontSize = 13;
+            b.Margin = new Thickness(8, 0, 0, 0);
+            b.Click += (_, _) =>
+            {
+                result = value;
+                dlg.Close();
+            };
+            row.Children.Add(b);
+        }
+
+        Add("归档", "archive", Color.FromRgb(39, 217, 208), Color.FromRgb(5, 59, 56));
+        Add("仅关闭", "close", Color.FromRgb(244, 246, 248), Color.FromRgb(26, 29, 33));
+        Add("取消", null, Color.FromRgb(244, 246, 248), Color.FromRgb(107, 115, 124));
+        sp.Children.Add(row);
+        card.Child = sp;
+        dlg.Content = card;
+        dlg.MouseLeftButtonDown += (_, e) =>
+        {
+            if (e.OriginalSource is DependencyObject o &&
+                (FindAncestor<Button>(o) is not null || FindAncestor<CheckBox>(o) is not null))
+                return;
+            try { dlg.DragMove(); } catch { /* ignore */ }
+        };
+
+        WindowFrontHelper.ShowDialog(this, dlg);
+        if (result != null && remember.IsChecked == true)
+            _manager.CloseActionPreference = result;
+        return result;
+    }
+
+    /// <summary>Flat button with 8 px corners, as in ArchivedNotesWindow.</summary>
+    private static Button FlatBtn(string text, double width, Color bg, Color fg)
+    {
+        var b = new Button
+        {
+            Content = text,
+            Width = width,
+            Height = 28,
+            Background = new SolidColorBrush(bg),
+            Foreground = new SolidColorBrush(fg),
+            BorderThickness = new Thickness(0),
+            Cursor = Cursors.Hand,
+            FontSize = 12
+        };
+        var template = new ControlTemplate(typeof(Button));
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background")
+        {
+            RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
+        });
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+        border.AppendChild(presenter);
+        template.VisualTree = border;
+        b.Template = template;
+        return b;
+    }
+}
