@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using DoShot.Core.Cloud;
-using DoShot.Core.Cloud.Models;
 
 namespace DoShot.App.Services.Cloud;
 
