@@ -166,11 +166,11 @@ public partial class App : System.Windows.Application
             ExitApp,
             () => Views.TaskTodoWindow.ShowOrRefresh(),
             AppLog.OpenLogFolder,
-            openAlarms: OpenAlarms,
-            createNote: CreateStickyNote,
-            showActiveNotes: ShowAllStickyNotes,
-            closeActiveNotes: CloseAllStickyNotes,
-            showArchivedNotes: ShowArchivedStickyNotes);
+            onAlarms: OpenAlarms,
+            onNewNote: CreateStickyNote,
+            onShowNotes: ShowAllStickyNotes,
+            onCloseNotes: CloseAllStickyNotes,
+            onArchivedNotes: ShowArchivedStickyNotes);
         _trayMenu.Closed += (_, _) => _trayMenu = null;
         _trayMenu.ShowNearTray();
     }
@@ -368,7 +368,7 @@ public partial class App : System.Windows.Application
             return;
         }
         var key = ClipboardImageHistory.ComputeHash(bmp);
-        PinManager.Show(bmp, pinKey: key);
+        PinManager.Show(bmp, contentHash: key);
     }
 
     /// <summary>

@@ -3415,7 +3415,7 @@ public partial class OverlayWindow : Window
         var emptyResult = new DoShot.App.Services.Cloud.OcrResult("",
             Array.Empty<DoShot.App.Services.Cloud.OcrBlock>(), null, false);
         var fullText = OcrLayoutService.BuildReadableText(
-            emptyResult, local, layout: null, localRegions: local);
+            emptyResult, local, localFallback: null, localRegions: local);
         var blocks = OcrLayoutService.BuildReadableBlocks(emptyResult, local, fullText);
 
         if (string.IsNullOrWhiteSpace(fullText))
@@ -3457,7 +3457,7 @@ public partial class OverlayWindow : Window
         var regions = await regionsTask;
         var local = await localTask;
         var layout = local.Count > 0
-            ? OcrLayoutService.FormatByVisualLayout(local, includeTextHeights: true)
+            ? OcrLayoutService.FormatByVisualLayout(local, insertParagraphGaps: true)
             : null;
         var fullText = OcrLayoutService.BuildReadableText(ocr, regions, layout, local);
         var blocks = OcrLayoutService.BuildReadableBlocks(ocr, regions, fullText);
