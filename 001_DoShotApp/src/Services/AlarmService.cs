@@ -187,8 +187,7 @@ public sealed partial class AlarmService : IDisposable
         lock (_gate)
         {
             if (_disposed) return new List<AlarmItem>();
-            var due = _items.Where(x => x.Enabled && x.NextFireLocal <= now && _ringing.Add(x.Id)).ToList();
-            return due.Select(x => x.Clone()).ToList();
+            return _items.Where(x => x.Enabled && x.NextFireLocal <= now && _ringing.Add(x.Id)).Select(x => x.Clone()).ToList();
         }
     }
 
