@@ -32,6 +32,7 @@ public sealed class OcrResultWindow : Window
         ResizeMode = ResizeMode.CanResizeWithGrip;
         var root = Card(this, "文字识别", out _status);
         _status.Text = statusNote;
+        _text = Field("", readOnly: false);
 
         var footer = new StackPanel
         {
@@ -82,7 +83,6 @@ public sealed class OcrResultWindow : Window
         left.Children.Add(scroll);
         grid.Children.Add(left);
 
-        _text = Field("", readOnly: false);
         Grid.SetColumn(_text, 1);
         grid.Children.Add(_text);
     }
