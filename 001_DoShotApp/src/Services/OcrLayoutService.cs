@@ -344,7 +344,10 @@ public static class OcrLayoutService
         var regions = blocks
             .Where(b => !string.IsNullOrWhiteSpace(b.Text)
                         && b.Bounds is { Width: > 0, Height: > 0 })
-            .Select(b => new TextLayoutRegion(b.Bounds!.Value, b.Text.Trim()))
+            // Fractional bounds are scaled to a nominal 1000 px crop so lines group as pixel bounds do.
+            .Select(b => new TextLayoutRegion(
+                b.Bounds!.Value is { Width: <= 1.5f, Height: <= 1.5f } f ? NormalizeBounds(f, 1000, 1000) : b.Bounds.Value,
+                b.Text.Trim()))
             .ToList();
 
         if (regions.Count > 0)
@@ -789,9 +792,9 @@ public static class OcrLayoutService
             return translated.Take(sourceLines.Count).ToList();
         }
 
-        // When there are at most twice as many words as targets, any words beyond the target count
-        // are dropped by Take.
-        if (words.Count > 1 && words.Count <= sourceLines.Count * 2)
+        // Fewer words than targets are padded with empty pieces; more words fall through to the
+        // proportional split, so no word is dropped.
+        if (words.Count > 1 && words.Count < sourceLines.Count)
         {
             while (words.Count < sourceLines.Count)
             {

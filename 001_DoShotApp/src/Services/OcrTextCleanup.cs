@@ -388,10 +388,10 @@ internal static partial class OcrTextCleanup
     [GeneratedRegex(@"(\d{1,2})\s*[:：\]\[]\s*(\d{1,2})")]
     private static partial Regex TimeGarbageRegex();
 
-    [GeneratedRegex(@"([\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])\s+(?=[\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])")]
+    [GeneratedRegex(@"([\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])[ \t]+(?=[\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])")]
     private static partial Regex CjkSpaceRegex();
 
-    [GeneratedRegex(@"(\d)\s+(?=\d)")]
+    [GeneratedRegex(@"(\d)[ \t]+(?=\d)")]
     private static partial Regex DigitSpaceRegex();
 
     /// <summary>日期后紧贴「$数字」残片再接时间（2026-06-26$241:57）。</summary>
