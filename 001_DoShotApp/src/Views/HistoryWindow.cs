@@ -33,6 +33,7 @@ public sealed class HistoryWindow : Window
     private readonly TextBlock _statusText;
     private readonly StackPanel _filterBar = new() { Orientation = Orientation.Horizontal };
     private HistoryMediaType? _filter;
+    private string? _shownKey;
     private bool _closed;
 
     public HistoryWindow(HistoryStore history, UserSettings settings, Action<System.Drawing.Bitmap> onPin, Action<string?> onOpenSettings)
@@ -146,6 +147,24 @@ public sealed class HistoryWindow : Window
     private void Refresh()
     {
         if (_closed) return;
+        IReadOnlyList<HistoryItem> items;
+        try
+        {
+            items = _history.List(Math.Max(100, _settings.HistoryMaxItems), _filter);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error(ex, "History: list");
+            _statusText.Text = "读取历史失败：" + ex.Message;
+            return;
+        }
+
+        // Rows are rebuilt only when the list changed, so the click that activates the window is not
+        // lost on a button that a rebuild would replace.
+        var key = _filter + "|" + string.Join("|", items.Select(i => i.Id + ":" + i.FilePath));
+        if (key == _shownKey) return;
+        _shownKey = key;
+
         _filterBar.Children.Clear();
         foreach (var (label, type) in new (string, HistoryMediaType?)[] { ("全部", null), ("图片", HistoryMediaType.Image), ("视频", HistoryMediaType.Video) })
         {
@@ -161,18 +180,6 @@ public sealed class HistoryWindow : Window
         }
 
         _listPanel.Children.Clear();
-        IReadOnlyList<HistoryItem> items;
-        try
-        {
-            items = _history.List(Math.Max(100, _settings.HistoryMaxItems), _filter);
-        }
-        catch (Exception ex)
-        {
-            AppLog.Error(ex, "History: list");
-            _statusText.Text = "读取历史失败：" + ex.Message;
-            return;
-        }
-
         _statusText.Text = items.Count == 0 ? "暂无记录" : $"共 {items.Count} 条";
         foreach (var item in items)
             _listPanel.Children.Add(BuildRow(item));
