@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DoShot.App.Views;
 
 namespace DoShot.App.Services;
 
@@ -10,7 +11,7 @@ namespace DoShot.App.Services;
 /// stopped the item is rescheduled or switched off by its kind. _items and _ringing are guarded by
 /// _gate.
 /// </summary>
-public sealed partial class AlarmService : IDisposable
+public sealed class AlarmService : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -158,25 +159,24 @@ public sealed partial class AlarmService : IDisposable
         _timer.Dispose();
         // Ring windows exist only for ids in _ringing.
         if (anyRinging)
-            CloseRingWindows();
+            AlarmRingWindow.CloseAll();
     }
 
     private void OnTick()
     {
-        // Rung outside the lock.
+        // Rung outside the lock. ShowRinging builds the window on the UI dispatcher.
         foreach (var alarm in TakeDue(DateTime.Now))
-            Ring(alarm);
+            AlarmRingWindow.ShowRinging(alarm, OnStopped);
     }
 
     /// <summary>
-    /// Opens a ring window for the item (AlarmService.Ring.cs).
+    /// Runs on the UI thread when the user presses 停止 in a ring window.
     /// </summary>
-    partial void Ring(AlarmItem alarm);
-
-    /// <summary>
-    /// Closes every open ring window (AlarmService.Ring.cs).
-    /// </summary>
-    partial void CloseRingWindows();
+    private void OnStopped(AlarmItem rung)
+    {
+        if (Stopped(rung, DateTime.Now))
+            AlarmManagerWindow.TryRefreshOpenInstance();
+    }
 
     /// <summary>
     /// Enabled items whose time has come and that are not ringing yet; marks them ringing and
