@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DoShot.App.Views;
@@ -159,15 +160,23 @@ public sealed class AlarmService : IDisposable
         _timer.Dispose();
         // Ring windows exist only for ids in _ringing.
         if (anyRinging)
-            AlarmRingWindow.CloseAll();
+            CloseRingWindows();
     }
 
     private void OnTick()
     {
-        // Rung outside the lock. ShowRinging builds the window on the UI dispatcher.
+        // Rung outside the lock.
         foreach (var alarm in TakeDue(DateTime.Now))
-            AlarmRingWindow.ShowRinging(alarm, OnStopped);
+            Ring(alarm);
     }
+
+    // The window calls sit in their own methods, so the timer and Dispose load WPF only when a
+    // window is really opened or closed. ShowRinging builds the window on the UI dispatcher.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Ring(AlarmItem alarm) => AlarmRingWindow.ShowRinging(alarm, OnStopped);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void CloseRingWindows() => AlarmRingWindow.CloseAll();
 
     /// <summary>
     /// Runs on the UI thread when the user presses 停止 in a ring window.
