@@ -30,13 +30,17 @@ public sealed class CloudTests(CloudStubFixture stub)
     }
 
     /// <summary>Password login, waiting for the profile refresh it starts in the background.</summary>
-    private static async Task<AuthSession> LoginAsync(string user = "alice", string password = "alice123")
+    private static Task<AuthSession?> LoginAsync(string user = "alice", string password = "alice123") =>
+        WithRefreshAsync(async () => await CloudServices.Auth.LoginWithPasswordAsync(user, password));
+
+    /// <summary>Runs a login and waits for its background profile refresh, so it cannot rewrite auth.json in a later test.</summary>
+    private static async Task<AuthSession?> WithRefreshAsync(Func<Task<AuthSession?>> login)
     {
         var refreshed = new TaskCompletionSource();
         var changes = 0;
         void OnChanged() { if (++changes == 2) refreshed.TrySetResult(); }
         CloudServices.Auth.SessionChanged += OnChanged;
-        var session = await CloudServices.Auth.LoginWithPasswordAsync(user, password);
+        var session = await login();
         await refreshed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         CloudServices.Auth.SessionChanged -= OnChanged;
         return session;
@@ -47,7 +51,7 @@ public sealed class CloudTests(CloudStubFixture stub)
     {
         Start();
         var session = await LoginAsync(" alice ");
-        Assert.Equal("1", session.UserId);
+        Assert.Equal("1", session!.UserId);
         Assert.Equal(new Uri(stub.BaseUrl).GetLeftPart(UriPartial.Authority) + "/avatars/alice.png", CloudServices.Auth.Current!.AvatarUrl);
 
         var restarted = new PelroVelAuthService(CloudServices.Api);
@@ -90,11 +94,11 @@ public sealed class CloudTests(CloudStubFixture stub)
         using var phone = new HttpClient();
         var statuses = new List<string>();
         Task? confirm = null;
-        var session = await CloudServices.Auth.PollQrUntilDoneAsync(qr.Ticket, qr.PollIntervalMs, s =>
+        var session = await WithRefreshAsync(() => CloudServices.Auth.PollQrUntilDoneAsync(qr.Ticket, qr.PollIntervalMs, s =>
         {
             statuses.Add(s);
             confirm ??= phone.PostAsJsonAsync(stub.BaseUrl + "/doshot/qr/confirm", new { ticket = qr.Ticket, username = "bob" });
-        }, cts.Token);
+        }, cts.Token));
         await confirm!;
         Assert.Equal(new[] { "pending", "confirmed" }, statuses);
         Assert.Equal("u-2", session!.UserId);
