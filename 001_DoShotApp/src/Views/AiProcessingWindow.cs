@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using static DoShot.App.Views.CloudWindowKit;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 

@@ -4,7 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DoShot.App.Services.Cloud;
 using QRCoder;
-using static DoShot.App.Views.CloudWindowKit;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 

@@ -5,7 +5,7 @@ using System.Windows.Media;
 using DoShot.App.Services;
 using DoShot.App.Services.Cloud;
 using DoShot.Core.Settings;
-using static DoShot.App.Views.CloudWindowKit;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 

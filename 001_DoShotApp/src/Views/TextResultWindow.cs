@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using DoShot.App.Services;
 using DoShot.App.Services.Cloud;
-using static DoShot.App.Views.CloudWindowKit;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 

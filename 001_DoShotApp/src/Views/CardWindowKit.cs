@@ -9,10 +9,10 @@ using DoShot.App.Services.Cloud;
 namespace DoShot.App.Views;
 
 /// <summary>
-/// Light-card chrome, text, flat buttons and small helpers shared by the cloud windows
-/// (login, AI progress, OCR result, translation, 小Do chat).
+/// Light-card chrome, text, flat buttons and small helpers shared by the windows written in the
+/// light house style (login, AI progress, OCR result, translation, 小Do chat, history, settings, notes).
 /// </summary>
-internal static class CloudWindowKit
+internal static class CardWindowKit
 {
     public static readonly FontFamily Font = new("Segoe UI, Microsoft YaHei UI");
     public static readonly Brush TitleInk = Rgb(26, 29, 33);
