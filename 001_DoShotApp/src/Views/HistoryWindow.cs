@@ -202,6 +202,7 @@ public sealed class HistoryWindow : Window
 
         var thumb = new Border
         {
+            Tag = "row", // no DragMove here: it would swallow the MouseLeftButtonUp that opens the file
             Width = 112,
             Height = 68,
             CornerRadius = new CornerRadius(6),
