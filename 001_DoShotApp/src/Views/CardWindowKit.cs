@@ -62,8 +62,6 @@ internal static class CardWindowKit
         if (closable)
         {
             var close = Btn("✕");
-            close.Width = close.Height = 28;
-            close.Padding = new Thickness(0);
             close.Click += (_, _) => w.Close();
             DockPanel.SetDock(close, Dock.Right);
             header.Children.Add(close);
@@ -81,7 +79,7 @@ internal static class CardWindowKit
         {
             if (e.OriginalSource is DependencyObject o &&
                 (FindAncestor<ButtonBase>(o) is not null || FindAncestor<TextBoxBase>(o) is not null ||
-                 FindAncestor<PasswordBox>(o) is not null))
+                 FindAncestor<PasswordBox>(o) is not null || FindAncestor<Border>(o) is { Tag: "row" }))
             {
                 return;
             }
@@ -108,19 +106,25 @@ internal static class CardWindowKit
         TextWrapping = TextWrapping.Wrap
     };
 
-    /// <summary>Flat button: teal with dark ink when primary, light grey otherwise.</summary>
-    public static Button Btn(string text, bool primary = false)
+    /// <summary>
+    /// Flat button: teal with dark ink when primary, light grey otherwise; <paramref name="fg"/> replaces
+    /// the ink. A single character (✕ or a Segoe MDL2 glyph) gives a 28 px square button.
+    /// </summary>
+    public static Button Btn(string text, bool primary = false, Brush? fg = null)
     {
+        var single = text.Length == 1;
         var b = new Button
         {
             Content = text,
             Background = primary ? Accent : Rgb(244, 246, 248),
-            Foreground = primary ? AccentInk : TitleInk,
+            Foreground = fg ?? (primary ? AccentInk : TitleInk),
             BorderThickness = new Thickness(0),
-            Padding = new Thickness(14, 7, 14, 7),
+            Padding = single ? new Thickness(0) : new Thickness(14, 7, 14, 7),
+            Width = single ? 28 : double.NaN,
+            Height = single ? 28 : double.NaN,
             Margin = new Thickness(8, 0, 0, 0),
             Cursor = System.Windows.Input.Cursors.Hand,
-            FontFamily = Font,
+            FontFamily = text[0] >= '\uE000' && text[0] <= '\uF8FF' ? new FontFamily("Segoe MDL2 Assets") : Font,
             FontSize = 13
         };
         var template = new ControlTemplate(typeof(Button));
@@ -132,7 +136,7 @@ internal static class CardWindowKit
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
         border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
         presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
         border.AppendChild(presenter);
         template.VisualTree = border;

@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 using DoShot.App.Services;
 using DoShot.Core.History;
 using DoShot.Core.Settings;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 
@@ -17,14 +18,6 @@ namespace DoShot.App.Views;
 /// </summary>
 public sealed class HistoryWindow : Window
 {
-    private static readonly FontFamily UiFont = new("Segoe UI, Microsoft YaHei UI");
-    private static readonly Color TitleInk = Color.FromRgb(26, 29, 33);
-    private static readonly Color Muted = Color.FromRgb(107, 115, 124);
-    private static readonly Color Accent = Color.FromRgb(39, 217, 208);
-    private static readonly Color AccentInk = Color.FromRgb(5, 59, 56);
-    private static readonly Color Chip = Color.FromRgb(244, 246, 248);
-    private static readonly Color Danger = Color.FromRgb(226, 75, 75);
-
     private readonly HistoryStore _history;
     private readonly UserSettings _settings;
     private readonly Action<System.Drawing.Bitmap> _onPin;
@@ -42,38 +35,25 @@ public sealed class HistoryWindow : Window
         _settings = settings;
         _onPin = onPin;
         _onOpenSettings = onOpenSettings;
-        Title = "DoShot 历史";
         Width = 640;
         Height = 620;
         MinWidth = 480;
         MinHeight = 360;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
         ResizeMode = ResizeMode.CanResizeWithGrip;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
-
-        var card = new Border
-        {
-            Background = Brushes.White,
-            CornerRadius = new CornerRadius(14),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
-            BorderThickness = new Thickness(1),
-            Margin = new Thickness(8),
-            Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, BlurRadius = 22, ShadowDepth = 0, Opacity = 0.18 }
-        };
-        var root = new DockPanel { Margin = new Thickness(14) };
-        card.Child = root;
-        Content = card;
-
-        var header = BuildHeader();
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
+        // The card drags the window from anywhere but buttons, inputs and rows (a press on a row
+        // must not start DragMove, which would swallow the click that opens the file).
+        var root = Card(this, "历史记录", out var subtitle);
+        Title = "DoShot 历史";
+        subtitle.Text = $"保留最近 {_settings.HistoryDays} 天、最多 {_settings.HistoryMaxItems} 条";
+        var toSettings = Btn("\uE713", fg: Muted);
+        toSettings.ToolTip = "历史保留设置";
+        // App closes this window before opening the settings dialog, so nothing here runs after the call.
+        toSettings.Click += (_, _) => _onOpenSettings("history");
+        DockPanel.SetDock(toSettings, Dock.Right);
+        ((DockPanel)root.Children[0]).Children.Insert(1, toSettings);
 
         var tools = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-        var clear = FlatBtn("清空", Chip, Danger);
+        var clear = Btn("清空", fg: Danger);
         clear.Click += (_, _) => ClearAll();
         DockPanel.SetDock(clear, Dock.Right);
         tools.Children.Add(clear);
@@ -81,7 +61,7 @@ public sealed class HistoryWindow : Window
         DockPanel.SetDock(tools, Dock.Top);
         root.Children.Add(tools);
 
-        _statusText = new TextBlock { FontSize = 11, FontFamily = UiFont, Foreground = new SolidColorBrush(Muted), Margin = new Thickness(0, 0, 0, 8) };
+        _statusText = new TextBlock { FontSize = 11, FontFamily = Font, Foreground = Muted, Margin = new Thickness(0, 0, 0, 8) };
         DockPanel.SetDock(_statusText, Dock.Top);
         root.Children.Add(_statusText);
 
@@ -92,56 +72,10 @@ public sealed class HistoryWindow : Window
             Content = _listPanel
         });
 
-        MouseLeftButtonDown += (_, e) =>
-        {
-            // Buttons, rows and the rename box keep their clicks; anywhere else drags the window.
-            if (e.OriginalSource is DependencyObject o &&
-                (FindAncestor<Button>(o) is not null || FindAncestor<TextBox>(o) is not null || FindAncestor<Border>(o) is { Tag: "row" }))
-            {
-                return;
-            }
-
-            try { DragMove(); } catch { }
-        };
-
         // Rebuilt on each activation so captures taken while the window was open show up.
         // ExitApp disposes the store right after closing this window, so nothing reads it once closed.
         Activated += (_, _) => Refresh();
         Closed += (_, _) => _closed = true;
-    }
-
-    private UIElement BuildHeader()
-    {
-        var grid = new Grid { Margin = new Thickness(0, 0, 0, 10) };
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-        var titles = new StackPanel();
-        titles.Children.Add(new TextBlock { Text = "历史记录", FontSize = 18, FontWeight = FontWeights.SemiBold, FontFamily = UiFont, Foreground = new SolidColorBrush(TitleInk) });
-        titles.Children.Add(new TextBlock
-        {
-            Text = $"保留最近 {_settings.HistoryDays} 天、最多 {_settings.HistoryMaxItems} 条",
-            FontSize = 11,
-            FontFamily = UiFont,
-            Margin = new Thickness(0, 2, 0, 0),
-            Foreground = new SolidColorBrush(Muted)
-        });
-        grid.Children.Add(titles);
-
-        var settings = FlatBtn("\uE713", Chip, Muted);
-        settings.ToolTip = "历史保留设置";
-        settings.Margin = new Thickness(0, 0, 6, 0);
-        // App closes this window before opening the settings dialog, so nothing here runs after the call.
-        settings.Click += (_, _) => _onOpenSettings("history");
-        Grid.SetColumn(settings, 1);
-        grid.Children.Add(settings);
-
-        var close = FlatBtn("✕", Chip, Muted);
-        close.Click += (_, _) => Close();
-        Grid.SetColumn(close, 2);
-        grid.Children.Add(close);
-        return grid;
     }
 
     private void Refresh()
@@ -169,7 +103,7 @@ public sealed class HistoryWindow : Window
         foreach (var (label, type) in new (string, HistoryMediaType?)[] { ("全部", null), ("图片", HistoryMediaType.Image), ("视频", HistoryMediaType.Video) })
         {
             var on = _filter == type;
-            var b = FlatBtn(label, on ? Accent : Chip, on ? AccentInk : Muted);
+            var b = Btn(label, on, on ? null : Muted);
             b.Margin = new Thickness(0, 0, 6, 0);
             b.Click += (_, _) =>
             {
@@ -190,8 +124,8 @@ public sealed class HistoryWindow : Window
         var row = new Border
         {
             Tag = "row",
-            Background = new SolidColorBrush(Color.FromRgb(247, 248, 250)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(227, 230, 234)),
+            Background = RowBg,
+            BorderBrush = RowLine,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(8),
@@ -202,11 +136,11 @@ public sealed class HistoryWindow : Window
 
         var thumb = new Border
         {
-            Tag = "row", // no DragMove here: it would swallow the MouseLeftButtonUp that opens the file
+            Tag = "row",
             Width = 112,
             Height = 68,
             CornerRadius = new CornerRadius(6),
-            Background = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
+            Background = Rgb(230, 233, 238),
             Margin = new Thickness(0, 0, 10, 0),
             ClipToBounds = true,
             Cursor = Cursors.Hand,
@@ -221,7 +155,7 @@ public sealed class HistoryWindow : Window
                 Text = item.IsVideo ? "\uE714" : "\uE91B",
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
                 FontSize = 22,
-                Foreground = new SolidColorBrush(Muted),
+                Foreground = Muted,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -243,19 +177,19 @@ public sealed class HistoryWindow : Window
             Text = Path.GetFileName(item.FilePath),
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
-            FontFamily = UiFont,
+            FontFamily = Font,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            Foreground = new SolidColorBrush(TitleInk),
+            Foreground = TitleInk,
             ToolTip = item.FilePath
         };
-        var renameBox = new TextBox { FontSize = 13, FontFamily = UiFont, Visibility = Visibility.Collapsed };
+        var renameBox = new TextBox { FontSize = 13, FontFamily = Font, Visibility = Visibility.Collapsed };
         info.Children.Add(name);
         info.Children.Add(renameBox);
         var meta = $"{item.Width}×{item.Height}  ·  {item.CreatedAt:yyyy-MM-dd HH:mm}  ·  {SourceLabel(item.Source)}";
         if (item.IsVideo && item.DurationLabel.Length > 0) meta += "  ·  " + item.DurationLabel;
-        info.Children.Add(new TextBlock { Text = meta, FontSize = 11, FontFamily = UiFont, Margin = new Thickness(0, 4, 0, 0), Foreground = new SolidColorBrush(Muted) });
+        info.Children.Add(new TextBlock { Text = meta, FontSize = 11, FontFamily = Font, Margin = new Thickness(0, 4, 0, 0), Foreground = Muted });
         if (!File.Exists(item.FilePath))
-            info.Children.Add(new TextBlock { Text = "文件不存在或已被移动", FontSize = 11, FontFamily = UiFont, Foreground = new SolidColorBrush(Danger) });
+            info.Children.Add(new TextBlock { Text = "文件不存在或已被移动", FontSize = 11, FontFamily = Font, Foreground = Danger });
         dock.Children.Add(info);
 
         if (!item.IsVideo)
@@ -401,44 +335,10 @@ public sealed class HistoryWindow : Window
 
     private static Button ActionBtn(string glyph, string tip, Action click)
     {
-        var b = FlatBtn(glyph, Chip, Muted);
+        var b = Btn(glyph, fg: Muted);
         b.ToolTip = tip;
         b.Margin = new Thickness(4, 2, 0, 2);
         b.Click += (_, _) => click();
-        return b;
-    }
-
-    /// <summary>
-    /// Flat button with 8 px corners, 28 px high. A single character (a Segoe MDL2 glyph or ✕) gives a
-    /// square button; longer text is padded.
-    /// </summary>
-    private static Button FlatBtn(string text, Color bg, Color fg)
-    {
-        var single = text.Length == 1;
-        var b = new Button
-        {
-            Content = text,
-            Height = 28,
-            MinWidth = 28,
-            Padding = new Thickness(single ? 0 : 12, 0, single ? 0 : 12, 0),
-            Background = new SolidColorBrush(bg),
-            Foreground = new SolidColorBrush(fg),
-            BorderThickness = new Thickness(0),
-            Cursor = Cursors.Hand,
-            FontSize = 12,
-            FontFamily = text[0] >= '\uE000' && text[0] <= '\uF8FF' ? new FontFamily("Segoe MDL2 Assets") : UiFont
-        };
-        var template = new ControlTemplate(typeof(Button));
-        var border = new FrameworkElementFactory(typeof(Border));
-        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
-        border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Button.PaddingProperty));
-        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-        border.AppendChild(presenter);
-        template.VisualTree = border;
-        b.Template = template;
         return b;
     }
 }
