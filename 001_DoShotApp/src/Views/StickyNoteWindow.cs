@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DoShot.App.Services;
+using static DoShot.App.Views.CardWindowKit;
 
 namespace DoShot.App.Views;
 
@@ -23,7 +24,8 @@ public sealed class StickyNoteWindow : Window
     private readonly DispatcherTimer _saveTimer;
     private readonly TextBox _text;
     private readonly Image _image;
-    private readonly TextBlock _title;
+    /// <summary>The card's line under the title: 已归档, shown for archived notes only.</summary>
+    private readonly TextBlock _archivedLine;
     private readonly Button _restore;
 
     /// <summary>Set once the close has been decided, so OnClosing does not ask again.</summary>
@@ -37,106 +39,40 @@ public sealed class StickyNoteWindow : Window
         _item = item;
         _manager = manager;
 
-        Title = "便签";
         Width = item.Width > 0 ? item.Width : 280;
         Height = item.Height > 0 ? item.Height : 240;
         MinWidth = 200;
         MinHeight = 160;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
         ResizeMode = ResizeMode.CanResizeWithGrip;
+        // The card centres the window; a saved position replaces that.
+        var root = Card(this, "便签", out _archivedLine);
+        _archivedLine.Text = "已归档";
         if (double.IsFinite(item.Left) && double.IsFinite(item.Top))
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = item.Left;
             Top = item.Top;
         }
-        else
-        {
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        }
 
-        var card = new Border
-        {
-            Background = Brushes.White,
-            CornerRadius = new CornerRadius(14),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
-            BorderThickness = new Thickness(1),
-            Margin = new Thickness(8),
-            Effect = new System.Windows.Media.Effects.DropShadowEffect
-            {
-                Color = Colors.Black,
-                BlurRadius = 22,
-                ShadowDepth = 0,
-                Opacity = 0.18
-            }
-        };
-        var root = new DockPanel { Margin = new Thickness(12, 10, 12, 10) };
-        card.Child = root;
-        Content = card;
-
-        // Header: title, then 恢复 (archived notes only), delete and close.
-        var header = new Grid { Margin = new Thickness(0, 0, 0, 6), Background = Brushes.Transparent };
-        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        _title = new TextBlock
-        {
-            FontSize = 15,
-            FontWeight = FontWeights.SemiBold,
-            VerticalAlignment = VerticalAlignment.Center,
-            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
-            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
-        };
-        header.Children.Add(_title);
-
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-        _restore = FlatBtn("恢复", 48, Color.FromRgb(39, 217, 208), Color.FromRgb(5, 59, 56));
+        // Header: title, then 恢复 (archived notes only), delete and the card's ✕.
+        _restore = Btn("恢复", primary: true);
         _restore.ToolTip = "恢复为激活便签";
-        _restore.Margin = new Thickness(0, 0, 6, 0);
         _restore.Click += (_, _) =>
         {
             _manager.RestoreActive(_item.Id);
             UpdateStateView();
         };
-        var delete = FlatBtn("\uE74D", 28, Color.FromRgb(244, 246, 248), Color.FromRgb(226, 75, 75));
-        delete.FontFamily = new FontFamily("Segoe MDL2 Assets");
+        var delete = Btn("\uE74D", fg: Danger);
         delete.ToolTip = "删除便签";
-        delete.Margin = new Thickness(0, 0, 6, 0);
         delete.Click += (_, _) => DeleteWithConfirm();
-        var close = FlatBtn("✕", 28, Color.FromRgb(244, 246, 248), Color.FromRgb(107, 115, 124));
-        close.Click += (_, _) => Close();
-        buttons.Children.Add(_restore);
-        buttons.Children.Add(delete);
-        buttons.Children.Add(close);
-        Grid.SetColumn(buttons, 1);
-        header.Children.Add(buttons);
-        header.MouseLeftButtonDown += (_, e) =>
+        foreach (var b in new[] { _restore, delete })
         {
-            if (e.OriginalSource is DependencyObject o && FindAncestor<Button>(o) is not null)
-                return;
-            try
-            {
-                // DragMove throws if the left button is no longer down; that case is ignored.
-                DragMove();
-            }
-            catch
-            {
-                // ignore
-            }
-        };
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
+            DockPanel.SetDock(b, Dock.Right);
+            ((DockPanel)root.Children[0]).Children.Insert(1, b);
+        }
 
-        var hint = new TextBlock
-        {
-            Text = $"Ctrl+V 粘贴图片  ·  创建 {item.CreatedAtLocal:yyyy-MM-dd HH:mm}",
-            FontSize = 11,
-            Margin = new Thickness(0, 6, 0, 0),
-            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124))
-        };
+        var hint = Text($"Ctrl+V 粘贴图片  ·  创建 {item.CreatedAtLocal:yyyy-MM-dd HH:mm}", 11, Muted);
+        hint.Margin = new Thickness(0, 6, 0, 0);
         DockPanel.SetDock(hint, Dock.Bottom);
         root.Children.Add(hint);
 
@@ -161,8 +97,8 @@ public sealed class StickyNoteWindow : Window
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
             FontSize = 13,
-            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
-            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
+            Foreground = TitleInk,
+            FontFamily = Font
         };
         root.Children.Add(_text);
 
@@ -319,7 +255,7 @@ public sealed class StickyNoteWindow : Window
     private void UpdateStateView()
     {
         var archived = _item.State == StickyNoteState.Archived;
-        _title.Text = archived ? "便签（已归档）" : "便签";
+        _archivedLine.Visibility = archived ? Visibility.Visible : Visibility.Collapsed;
         _restore.Visibility = archived ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -339,58 +275,19 @@ public sealed class StickyNoteWindow : Window
     private string? AskCloseAction()
     {
         string? result = null;
-        var dlg = new Window
-        {
-            Title = "关闭便签",
-            Width = 340,
-            SizeToContent = SizeToContent.Height,
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ResizeMode = ResizeMode.NoResize
-        };
-        var card = new Border
-        {
-            Background = Brushes.White,
-            CornerRadius = new CornerRadius(14),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(230, 233, 238)),
-            BorderThickness = new Thickness(1),
-            Margin = new Thickness(8),
-            Padding = new Thickness(16, 14, 16, 14),
-            Effect = new System.Windows.Media.Effects.DropShadowEffect
-            {
-                Color = Colors.Black,
-                BlurRadius = 22,
-                ShadowDepth = 0,
-                Opacity = 0.18
-            }
-        };
-        var sp = new StackPanel();
-        sp.Children.Add(new TextBlock
-        {
-            Text = "关闭便签",
-            FontSize = 15,
-            FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(Color.FromRgb(26, 29, 33)),
-            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
-        });
-        sp.Children.Add(new TextBlock
-        {
-            Text = "归档后可在「已归档便签」中查看；仅关闭则保留为激活便签，可通过「显示所有便签」再次打开。",
-            FontSize = 13,
-            Margin = new Thickness(0, 8, 0, 0),
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124)),
-            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI")
-        });
+        var dlg = new Window { Width = 340, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize };
+        var root = Card(dlg, "关闭便签", out var explain, closable: false);
+        explain.Text = "归档后可在「已归档便签」中查看；仅关闭则保留为激活便签，可通过「显示所有便签」再次打开。";
+        explain.FontSize = 13;
         var remember = new CheckBox
         {
             Content = "记住我的选择",
             FontSize = 12,
             Margin = new Thickness(0, 10, 0, 0),
-            Foreground = new SolidColorBrush(Color.FromRgb(107, 115, 124))
+            Foreground = Muted
         };
-        sp.Children.Add(remember);
+        DockPanel.SetDock(remember, Dock.Top);
+        root.Children.Add(remember);
 
         var row = new StackPanel
         {
@@ -398,12 +295,9 @@ public sealed class StickyNoteWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 14, 0, 0)
         };
-        void Add(string text, string? value, Color bg, Color fg)
+        void Add(string text, string? value, bool primary, Brush? fg = null)
         {
-            var b = FlatBtn(text, 72, bg, fg);
-            b.Height = 32;
-            b.FontSize = 13;
-            b.Margin = new Thickness(8, 0, 0, 0);
+            var b = Btn(text, primary, fg);
             b.Click += (_, _) =>
             {
                 result = value;
@@ -412,53 +306,14 @@ public sealed class StickyNoteWindow : Window
             row.Children.Add(b);
         }
 
-        Add("归档", "archive", Color.FromRgb(39, 217, 208), Color.FromRgb(5, 59, 56));
-        Add("仅关闭", "close", Color.FromRgb(244, 246, 248), Color.FromRgb(26, 29, 33));
-        Add("取消", null, Color.FromRgb(244, 246, 248), Color.FromRgb(107, 115, 124));
-        sp.Children.Add(row);
-        card.Child = sp;
-        dlg.Content = card;
-        dlg.MouseLeftButtonDown += (_, e) =>
-        {
-            if (e.OriginalSource is DependencyObject o &&
-                (FindAncestor<Button>(o) is not null || FindAncestor<CheckBox>(o) is not null))
-                return;
-            try { dlg.DragMove(); } catch { /* ignore */ }
-        };
+        Add("归档", "archive", true);
+        Add("仅关闭", "close", false);
+        Add("取消", null, false, Muted);
+        root.Children.Add(row);
 
         WindowFrontHelper.ShowDialog(this, dlg);
         if (result != null && remember.IsChecked == true)
             _manager.CloseActionPreference = result;
         return result;
-    }
-
-    /// <summary>Flat button with 8 px corners, as in ArchivedNotesWindow.</summary>
-    private static Button FlatBtn(string text, double width, Color bg, Color fg)
-    {
-        var b = new Button
-        {
-            Content = text,
-            Width = width,
-            Height = 28,
-            Background = new SolidColorBrush(bg),
-            Foreground = new SolidColorBrush(fg),
-            BorderThickness = new Thickness(0),
-            Cursor = Cursors.Hand,
-            FontSize = 12
-        };
-        var template = new ControlTemplate(typeof(Button));
-        var border = new FrameworkElementFactory(typeof(Border));
-        border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background")
-        {
-            RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
-        });
-        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-        border.AppendChild(presenter);
-        template.VisualTree = border;
-        b.Template = template;
-        return b;
     }
 }
