@@ -242,25 +242,12 @@ public sealed class HistoryWindow : Window
         _ => source ?? ""
     };
 
-    /// <summary>Decoded into memory (OnLoad), so the thumbnail file is not locked; null when absent or unreadable.</summary>
+    /// <summary>Decoded into memory, so the thumbnail file is not locked; null when absent or unreadable.</summary>
     private static BitmapImage? LoadThumb(string? path)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
-        try
-        {
-            var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.DecodePixelWidth = 224;
-            bmp.UriSource = new Uri(path);
-            bmp.EndInit();
-            bmp.Freeze();
-            return bmp;
-        }
-        catch
-        {
-            return null;
-        }
+        try { return LoadImage(File.ReadAllBytes(path)); }
+        catch { return null; }
     }
 
     private void Pin(HistoryItem item)

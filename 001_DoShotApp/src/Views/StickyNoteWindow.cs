@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DoShot.App.Services;
 using static DoShot.App.Views.CardWindowKit;
@@ -235,14 +234,8 @@ public sealed class StickyNoteWindow : Window
 
         try
         {
-            // OnLoad reads the file now, so the PNG is not kept locked while the note is open.
-            var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.UriSource = new Uri(path);
-            bmp.EndInit();
-            bmp.Freeze();
-            _image.Source = bmp;
+            // Read into memory, so the PNG is not kept locked while the note is open.
+            _image.Source = LoadImage(File.ReadAllBytes(path));
             _image.Visibility = Visibility.Visible;
         }
         catch (Exception ex)
