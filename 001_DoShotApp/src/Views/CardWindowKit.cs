@@ -27,7 +27,7 @@ internal static class CardWindowKit
 
     /// <summary>
     /// Sets the borderless topmost chrome, puts a white card with a title row (and a ✕ when
-    /// closable) as Content, and drags the window from anywhere but buttons and inputs.
+    /// closable) as Content, and drags the window from anywhere but buttons, inputs and Borders tagged "row".
     /// Returns the card's panel; <paramref name="subtitle"/> is the line under the title.
     /// </summary>
     public static DockPanel Card(Window w, string title, out TextBlock subtitle, bool closable = true)
