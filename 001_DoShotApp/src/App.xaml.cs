@@ -74,8 +74,9 @@ public partial class App : System.Windows.Application
 
         _alarms = new AlarmService();
         _hotkeys = new HotkeyService(_host);
-        WireHotkeys();
+        // The tray comes first so WireHotkeys can show its failure balloon.
         InitTray();
+        WireHotkeys();
         ApplyDefaultWindowIcon();
         AppLog.Info($"Ready. Capture={_settings.CaptureHotkey} Pin={_settings.PinHotkey} logs={AppLog.LogDirectory}");
 
