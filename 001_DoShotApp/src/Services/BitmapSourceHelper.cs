@@ -31,7 +31,11 @@ public static class BitmapSourceHelper
             g.CompositingMode = CompositingMode.SourceCopy;
             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            g.DrawImage(bitmap, new Rectangle(0, 0, scaled.Width, scaled.Height));
+            // Mirrored edges keep GDI+ from blending the border pixels with transparent black.
+            using var wrap = new ImageAttributes();
+            wrap.SetWrapMode(WrapMode.TileFlipXY);
+            g.DrawImage(bitmap, new Rectangle(0, 0, scaled.Width, scaled.Height),
+                0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, wrap);
         }
 
         var source = scaled ?? bitmap;
