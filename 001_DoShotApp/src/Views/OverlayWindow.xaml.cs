@@ -1829,7 +1829,7 @@ public partial class OverlayWindow : Window
             };
             Canvas.SetLeft(img, _selection.X);
             Canvas.SetTop(img, _selection.Y);
-            Panel.SetZIndex(img, 1);
+            Panel.SetZIndex(img, -1);
             return img;
         }
         catch
@@ -2830,7 +2830,7 @@ public partial class OverlayWindow : Window
         _previewShapes.Clear();
 
         // All committed mosaic strokes are painted into one bitmap the size of the selection,
-        // placed below the vector shapes at ZIndex 1.
+        // placed below the vector shapes at ZIndex -1.
         var mosaicOverlay = BuildMosaicOverlayImage(null, includeCommitted: true);
         if (mosaicOverlay is not null)
             AnnoPreview.Children.Add(mosaicOverlay);
