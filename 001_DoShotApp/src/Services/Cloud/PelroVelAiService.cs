@@ -114,7 +114,7 @@ public sealed class PelroVelAiService
             throw new DoShotApiException("INVALID_INPUT", "请输入要对小Do说的问题。", null);
         if (q.Length > 2000)
             q = q.Substring(0, 2000);
-        var (prepared, prepMedia) = ShrinkIfNeeded(imageBytes, "image/png");
+        var (prepared, prepMedia) = ShrinkIfNeeded(imageBytes, OcrImagePrep.Prepare(imageBytes, 960).MediaType);
         var b64 = System.Convert.ToBase64String(prepared);
 
         var apiHistory = new List<ChatMessageDto>();
