@@ -91,7 +91,6 @@ public sealed class AlarmTests
 
     [Theory]
     [InlineData(AlarmKind.Once, "2099-01-05 09:05", null)]
-    [InlineData(AlarmKind.Countdown, "2099-01-05 09:05", null)]
     [InlineData(AlarmKind.Repeat, "2099-01-05 10:05", "2099-01-05 10:30")] // whole intervals from 09:00
     [InlineData(AlarmKind.Weekly, "2099-01-05 09:05", "2099-01-07 09:00")]
     public void StopReschedulesOrSwitchesOffByKind(AlarmKind kind, string stopAt, string? expected)

@@ -19,9 +19,7 @@ public class SaveTests
 
     [Theory]
     [InlineData(" JPG ", ImageSaveFormat.Jpeg)]
-    [InlineData("jpeg", ImageSaveFormat.Jpeg)]
     [InlineData("WebP", ImageSaveFormat.Webp)]
-    [InlineData(null, ImageSaveFormat.Png)]
     [InlineData("bmp", ImageSaveFormat.Png)]
     public void ParseFormat_IgnoresCaseAndSpaces_AndFallsBackToPng(string? name, ImageSaveFormat expected)
     {

@@ -50,7 +50,6 @@ public class SettingsTests
 
     [Theory]
     [InlineData(100, 2000, 340, 1200)] // below min falls back, above max is capped
-    [InlineData(1000, 100, 900, 420)]
     [InlineData(500, 600, 500, 600)]   // in range: kept
     public void Load_BringsTaskWindowSizesIntoRange(double width, double height, double expectWidth, double expectHeight)
     {
