@@ -182,8 +182,9 @@ public sealed class ColorPickerPanel : Border
             // does not leave the mouse captured.
             ReleaseSvCapture();
             ReleaseHueCapture();
-            // This restores the colour given to BeginEdit without raising ColorConfirmed.
-            ApplySelected(_initialColor, notify: false);
+            // This restores the colour given to BeginEdit, HSV fields included, without raising
+            // ColorConfirmed.
+            SetColor(_initialColor);
             Cancelled?.Invoke();
         };
         var okButton = new Button
