@@ -844,6 +844,8 @@ public sealed partial class TaskTodoWindow : Window
         // Handles are hidden while collapsed because the strip is too small to resize, and
         // BeginResize refuses anyway.
         SetResizeHandlesVisible(false);
+        // The 280px minimum would override the 10px strip, so it is lifted while collapsed.
+        MinWidth = MinHeight = 0;
         switch (_dock)
         {
             case DockEdge.Left:
@@ -880,6 +882,7 @@ public sealed partial class TaskTodoWindow : Window
     private void ExpandFromEdge()
     {
         if (!_collapsed) return;
+        MinWidth = MinHeight = ExpandedMinHeight;
         Width = _expandedWidth;
         Height = _expandedHeight;
         Left = _expandedLeft;
