@@ -251,6 +251,10 @@ public sealed class RecordingManager : IDisposable
         _control = null;
         _session?.Dispose();
         _session = null;
+        // A recording that saved nothing or failed leaves its preview here; it must not reach the
+        // next recording.
+        _previewFrame?.Dispose();
+        _previewFrame = null;
     }
 
     private void CleanupFreeze()
