@@ -229,6 +229,12 @@ public sealed class RecordOverlayWindow : Window
         _dim.MouseLeftButtonDown += Dim_MouseLeftButtonDown;
         _dim.MouseMove += Dim_MouseMove;
         _dim.MouseLeftButtonUp += Dim_MouseLeftButtonUp;
+        // As for the move handle: capture lost without a mouse-up ends a create or in-frame move.
+        _dim.LostMouseCapture += (_, _) =>
+        {
+            if (_dragKind is DragKind.Create or DragKind.Move)
+                EndDrag();
+        };
         grid.Children.Add(_dim);
 
         Content = grid;
