@@ -722,7 +722,7 @@ public sealed class RecordOverlayWindow : Window
         {
             // When the clamped badge still lands over the selection, it is moved back above if
             // there is room, or else below.
-            y = Math.Max(8, _selection.Y - badgeH - 8);
+            y = _selection.Y - badgeH - 8;
             if (y < 8)
                 y = Math.Min(canvasH - badgeH - 8, _selection.Bottom + 8);
             x = Math.Clamp(_selection.X + _selection.Width / 2 - badgeW / 2, 8, Math.Max(8, canvasW - badgeW - 8));
