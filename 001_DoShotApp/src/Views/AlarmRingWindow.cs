@@ -22,8 +22,8 @@ public sealed class AlarmRingWindow : Window
     private const int SilenceSeconds = 60;
 
     /// <summary>
-    /// Every window shown through ShowRinging is added here and removed again in Closed. Its count
-    /// sets the stacking slot in PlaceBottomRight, and CloseAll walks it.
+    /// Every window shown through ShowRinging is added here and removed again in Closed. The slots
+    /// of its windows decide the free stacking slot in PlaceBottomRight, and CloseAll walks it.
     /// </summary>
     private static readonly List<AlarmRingWindow> OpenWindows = new();
 
@@ -34,6 +34,8 @@ public sealed class AlarmRingWindow : Window
     private SoundPlayer? _player;
     private bool _stopped;
     private bool _isRingingPhase = true;
+    // Stacking slot from PlaceBottomRight; -1 until the window is placed.
+    private int _slot = -1;
 
     private AlarmRingWindow(AlarmItem alarm, Action<AlarmItem> onStopped)
     {
@@ -166,8 +168,8 @@ public sealed class AlarmRingWindow : Window
         dispatcher.BeginInvoke(new Action(() =>
         {
             var win = new AlarmRingWindow(alarm, onStopped);
-            // The window is added before Show so that PlaceBottomRight, run on Loaded, counts it.
-            // The newest window gets index Count - 1.
+            // The window is added before Show; PlaceBottomRight, run on Loaded, gives it the
+            // lowest slot that no other open window holds.
             OpenWindows.Add(win);
             win.Show();
             // A tray failure must not affect the popup, which is already visible at this point.
@@ -213,10 +215,13 @@ public sealed class AlarmRingWindow : Window
         UpdateLayout();
         var work = SystemParameters.WorkArea;
         var height = ActualHeight > 1 ? ActualHeight : 160;
-        // Windows stack upward by index. For example, with height 160 the third window (index 2)
-        // gets Top = bottom - 160 - 18 - 2*170 = bottom - 518. Top is clamped to 8 px below the
-        // work area, so extra windows overlap there.
-        var index = OpenWindows.Count - 1;
+        // Windows stack upward by slot. For example, with height 160 a window in slot 2 gets
+        // Top = bottom - 160 - 18 - 2*170 = bottom - 518. Top is clamped to 8 px below the work
+        // area, so extra windows overlap there. A slot freed by a closed window is reused.
+        var index = 0;
+        while (OpenWindows.Any(w => w != this && w._slot == index))
+            index++;
+        _slot = index;
         Left = work.Right - Width - 18;
         Top = work.Bottom - height - 18 - index * (height + 10);
         if (Top < work.Top + 8)
