@@ -285,8 +285,8 @@ public sealed class AlarmRingWindow : Window
 
     private void StartAudioLoop()
     {
-        // Any earlier playback is halted before a new player starts looping.
-        StopAudio();
+        // Any earlier player is halted and disposed before a new player starts looping.
+        CleanupAudio();
         try
         {
             var path = ResolveAlarmSoundPath();
