@@ -28,7 +28,15 @@ public static class SettingsStore
             // never rewrites it.
             if (Migrate(settings))
             {
-                Save(settings);
+                try
+                {
+                    Save(settings);
+                }
+                catch
+                {
+                    // A failed write-back (file locked or read-only) keeps the loaded settings;
+                    // the migration runs again on the next load.
+                }
             }
             return settings;
         }
