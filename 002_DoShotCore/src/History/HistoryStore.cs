@@ -108,8 +108,9 @@ public sealed class HistoryStore : IDisposable
                 h = previewFrame.Height;
             }
             // The thumb path is recorded even when no preview frame is given, so the stored
-            // thumb_path can point at a file that was never written.
-            var thumbPath = Path.Combine(_rootDir, "thumbs", Path.GetFileNameWithoutExtension(fullPath) + ".jpg");
+            // thumb_path can point at a file that was never written; the unique suffix keeps it
+            // from naming another item's thumbnail.
+            var thumbPath = Path.Combine(_rootDir, "thumbs", Path.GetFileNameWithoutExtension(fullPath) + "_" + Guid.NewGuid().ToString("N") + ".jpg");
             if (previewFrame != null)
             {
                 SaveThumb(previewFrame, thumbPath);
@@ -130,9 +131,9 @@ public sealed class HistoryStore : IDisposable
             image.Save(fullPath, ImageFormat.Png);
         }
 
-        // Thumbnails share the media file's base name, so two media files with the same base name
-        // in different folders overwrite one thumbnail.
-        var thumbPath = Path.Combine(_rootDir, "thumbs", Path.GetFileNameWithoutExtension(fullPath) + ".jpg");
+        // Thumbnails take the media file's base name plus a unique suffix, so two media files with
+        // the same base name in different folders get separate thumbnails.
+        var thumbPath = Path.Combine(_rootDir, "thumbs", Path.GetFileNameWithoutExtension(fullPath) + "_" + Guid.NewGuid().ToString("N") + ".jpg");
         SaveThumb(image, thumbPath);
 
         return InsertHistory(fullPath, thumbPath, image.Width, image.Height, created, source, mediaType, durationMs);
@@ -289,7 +290,7 @@ public sealed class HistoryStore : IDisposable
 
             try
             {
-                if (!string.Equals(newFullPath, item.FilePath, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(newFullPath, item.FilePath, StringComparison.Ordinal))
                 {
                     File.Move(item.FilePath, newFullPath);
                 }
@@ -309,7 +310,7 @@ public sealed class HistoryStore : IDisposable
                     Path.GetFileNameWithoutExtension(newFileName) + ".jpg");
                 try
                 {
-                    if (!string.Equals(item.ThumbPath, newThumb, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(item.ThumbPath, newThumb, StringComparison.Ordinal))
                     {
                         File.Move(item.ThumbPath, newThumb);
                     }
