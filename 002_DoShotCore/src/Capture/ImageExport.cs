@@ -83,8 +83,9 @@ public static class ImageExport
                 SaveJpeg(image, path, jpegQuality);
                 break;
             case ".webp":
-                // The file lands at the .jpg path, not the .webp path the caller passed in.
-                SaveJpeg(image, Path.ChangeExtension(path, ".jpg")!, jpegQuality);
+                // No WebP encoder: JPEG bytes are written at the path the caller chose, since the
+                // caller is not told of any other path.
+                SaveJpeg(image, path, jpegQuality);
                 break;
             default:
                 image.Save(path, ImageFormat.Png);
