@@ -35,11 +35,20 @@ public static class ScreenCaptureService
             // At the 16000 cap a 32bpp bitmap is 16000×16000×4 bytes, about 1 GB, so allocation
             // can still fail below the limit.
             var background = new Bitmap(vs.Width, vs.Height, PixelFormat.Format32bppArgb);
-            using var g = Graphics.FromImage(background);
-            // Copying from the virtual origin to (0,0) makes bitmap pixel (0,0) the top-left
-            // corner of the whole desktop, which Crop and GetPixelColor rely on.
-            g.CopyFromScreen(vs.Left, vs.Top, 0, 0, vs.Size, CopyPixelOperation.SourceCopy);
-            return background;
+            try
+            {
+                using var g = Graphics.FromImage(background);
+                // Copying from the virtual origin to (0,0) makes bitmap pixel (0,0) the top-left
+                // corner of the whole desktop, which Crop and GetPixelColor rely on.
+                g.CopyFromScreen(vs.Left, vs.Top, 0, 0, vs.Size, CopyPixelOperation.SourceCopy);
+                return background;
+            }
+            catch
+            {
+                // A failed copy (e.g. locked workstation) frees the large bitmap before rethrowing.
+                background.Dispose();
+                throw;
+            }
         }
         catch (OutOfMemoryException)
         {
