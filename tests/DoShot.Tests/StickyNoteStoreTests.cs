@@ -52,4 +52,19 @@ public sealed class StickyNoteStoreTests
         Assert.Equal(Updated, loaded[3].ArchivedAtLocal);
         Assert.Null(loaded[0].ArchivedAtLocal);
     }
+
+    [Fact]
+    public void AnUnreadableIndexIsKeptAsideWhenTheNextNoteIsSaved()
+    {
+        const string broken = "[{\"text\": \"买牛奶\", ";
+        Directory.CreateDirectory(StickyNoteStore.RootDir);
+        File.WriteAllText(StickyNoteStore.IndexPath, broken);
+
+        Assert.Empty(StickyNoteStore.Load());
+        StickyNoteStore.Save([Note("new")]);
+
+        Assert.Equal("new", Assert.Single(StickyNoteStore.Load()).Text);
+        var aside = Assert.Single(Directory.GetFiles(StickyNoteStore.RootDir, "notes.json.unreadable-*"));
+        Assert.Equal(broken, File.ReadAllText(aside));
+    }
 }

@@ -14,6 +14,9 @@ public static class StickyNoteStore
 {
 	private static readonly object Gate = new();
 
+	// Set when an existing index could not be read; the next Save moves that file aside first.
+	private static bool _loadFailed;
+
 	private static readonly JsonSerializerOptions JsonOptions = new()
 	{
 		WriteIndented = true,
@@ -65,13 +68,15 @@ public static class StickyNoteStore
 			catch (Exception ex)
 			{
 				AppLog.Warn($"StickyNoteStore.Load: {ex.Message}");
+				_loadFailed = true;
 				return new List<StickyNoteItem>();
 			}
 		}
 	}
 
 	/// <summary>
-	/// Overwrites the whole index with the given list. Failures are only logged, so callers never
+	/// Overwrites the whole index with the given list. After a failed Load the unreadable index is
+	/// first renamed aside, so its notes are not lost. Failures are only logged, so callers never
 	/// see them.
 	/// </summary>
 	public static void Save(IReadOnlyList<StickyNoteItem> items)
@@ -81,6 +86,12 @@ public static class StickyNoteStore
 			try
 			{
 				Directory.CreateDirectory(RootDir);
+				if (_loadFailed && File.Exists(IndexPath))
+				{
+					File.Move(IndexPath, $"{IndexPath}.unreadable-{DateTime.Now:yyyyMMdd-HHmmss}");
+				}
+
+				_loadFailed = false;
 				var json = JsonSerializer.Serialize(items, JsonOptions);
 				File.WriteAllText(IndexPath, json);
 			}
