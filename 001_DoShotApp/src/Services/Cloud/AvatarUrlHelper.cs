@@ -183,6 +183,14 @@ public static class AvatarUrlHelper
 
 	private static BitmapImage LoadFromUri(string url)
 	{
+		// The URI loader has no handler for data URLs, so their payload after the comma is
+		// decoded here and loaded as bytes, as downloads are.
+		if (url.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
+		{
+			using var stream = new MemoryStream(Convert.FromBase64String(url[(url.IndexOf(',') + 1)..]));
+			return LoadFromStream(stream);
+		}
+
 		var image = new BitmapImage();
 		image.BeginInit();
 		image.UriSource = new Uri(url, UriKind.Absolute);
