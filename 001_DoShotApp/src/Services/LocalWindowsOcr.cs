@@ -142,9 +142,18 @@ internal static class LocalWindowsOcr
                     .ToList();
                 if (extra.Count > 0)
                 {
-                    var merged2 = g.OrderBy(r => r.Bounds.X).ToList();
-                    // Distinct removes identical text read from the same spot by different
-                    // variants.
+                    // Readings of the same spot by different variants overlap by more than half
+                    // the narrower box; only the best-scored one is kept, so the winner's own
+                    // near-duplicates are not joined to it.
+                    var merged2 = new List<TextLayoutRegion>();
+                    foreach (var r in g.OrderByDescending(x => LineScore(x.Text)).ThenByDescending(x => x.Text.Length))
+                    {
+                        if (!merged2.Any(k => Math.Min(k.Bounds.Right, r.Bounds.Right) - Math.Max(k.Bounds.X, r.Bounds.X)
+                                              > Math.Min(k.Bounds.Width, r.Bounds.Width) / 2f))
+                            merged2.Add(r);
+                    }
+                    merged2 = merged2.OrderBy(r => r.Bounds.X).ToList();
+                    // Distinct removes identical text left in different spots.
                     var concat = string.Join(" ",
                         merged2.Select(r => OcrTextCleanup.Clean(r.Text))
                             .Where(t => t.Length > 0)
