@@ -118,7 +118,18 @@ public sealed class DoShotApiClient : IDisposable
         using (resp)
         {
             var body = await resp.Content.ReadAsStringAsync(ct);
-            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            JsonDocument parsed;
+            try
+            {
+                parsed = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            }
+            catch (JsonException)
+            {
+                var http = (int)resp.StatusCode;
+                throw new DoShotApiException(http >= 500 ? "INTERNAL_ERROR" : "BAD_RESPONSE", $"服务端返回异常（HTTP {http}）", http);
+            }
+
+            using var doc = parsed;
             var root = doc.RootElement;
             if (!root.TryGetProperty("success", out var ok) || !ok.GetBoolean())
             {
