@@ -162,10 +162,14 @@ public sealed class PelroVelAiService
         var title = BuildXiaoDoNoteTitle(turns);
         var markdown = BuildXiaoDoNoteMarkdown(turns);
         var html = WrapMarkdownAsNoteHtml(markdown);
-        if (html.Length > 58000)
-            html = WrapMarkdownAsNoteHtml(markdown.Length > 40_000
-                ? markdown.Substring(0, 40_000) + "\n\n…（内容过长已截断）"
-                : markdown);
+        // The markdown is cut to at most 40,000 characters, then shorter in proportion, until the
+        // wrapped HTML fits in 58,000 characters.
+        var keep = System.Math.Min(markdown.Length, 40_000);
+        while (html.Length > 58000)
+        {
+            html = WrapMarkdownAsNoteHtml(markdown.Substring(0, keep) + "\n\n…（内容过长已截断）");
+            keep = (int)((long)keep * 58000 / html.Length);
+        }
         try
         {
             if (!string.IsNullOrWhiteSpace(existingNoteId))
