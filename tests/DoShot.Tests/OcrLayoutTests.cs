@@ -66,6 +66,15 @@ public class OcrLayoutTests
     }
 
     [Theory]
+    // A date keeps the space before its time.
+    [InlineData("2O24.6.5 9:07", "2024-06-05 09:07")]
+    // Dotted numbers are dates only with a month of 1-12 and a day of 1-31.
+    [InlineData("IP 10.0.0.1", "IP 10.0.0.1")]
+    [InlineData("24.12.31", "2024-12-31")]
+    public void CloudBlockText_GetsDatesCleaned(string block, string expected) =>
+        Assert.Equal([expected], OcrLayoutService.BuildReadableBlocks(new OcrResult("", [B(block, 10, 10, 90, 18)], "zh", true)));
+
+    [Theory]
     // One translated line per visual line; a line of two regions is split by words.
     [InlineData("Hallo Welt\nNächste\nAbsatz zwei", "Hallo|Welt|Nächste|Absatz zwei")]
     // A one-line translation is spread over the lines without losing words.

@@ -263,9 +263,11 @@ internal static partial class OcrTextCleanup
             var g1 = DigitsOnly(m.Groups[1].Value);
             var g2 = DigitsOnly(m.Groups[2].Value).PadLeft(2, '0');
             var g3 = DigitsOnly(m.Groups[3].Value).PadLeft(2, '0');
-            // A month or day with more than two digits is not a date, so the original text is
-            // kept.
-            if (g2.Length > 2 || g3.Length > 2)
+            var month = char.GetNumericValue(g2[0]) * 10 + char.GetNumericValue(g2[1]);
+            var day = char.GetNumericValue(g3[0]) * 10 + char.GetNumericValue(g3[1]);
+            // A month or day with more than two digits, or outside 1-12 / 1-31 (as in
+            // "10.0.0.1"), is not a date, so the original text is kept.
+            if (g2.Length > 2 || g3.Length > 2 || month is < 1 or > 12 || day is < 1 or > 31)
             {
                 return m.Value;
             }
@@ -321,6 +323,7 @@ internal static partial class OcrTextCleanup
     /// <summary>数字之间的多余空格（年月日场景）。</summary>
     private static string CollapseSpacedDigits(string s)
     {
+        // The space after a yyyy-MM-dd date is kept, so the time after it stays apart.
         return DigitSpaceRegex().Replace(s, "$1");
     }
 
@@ -391,7 +394,7 @@ internal static partial class OcrTextCleanup
     [GeneratedRegex(@"([\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])[ \t]+(?=[\u4E00-\u9FFF\u3400-\u4DBF\uF900-\uFAFF])")]
     private static partial Regex CjkSpaceRegex();
 
-    [GeneratedRegex(@"(\d)[ \t]+(?=\d)")]
+    [GeneratedRegex(@"(?<!\d{4}-\d{2}-\d)(\d)[ \t]+(?=\d)")]
     private static partial Regex DigitSpaceRegex();
 
     /// <summary>日期后紧贴「$数字」残片再接时间（2026-06-26$241:57）。</summary>
