@@ -75,6 +75,15 @@ public class OcrLayoutTests
         Assert.Equal([expected], OcrLayoutService.BuildReadableBlocks(new OcrResult("", [B(block, 10, 10, 90, 18)], "zh", true)));
 
     [Theory]
+    // A header line keeps its whole sender name, Latin or Chinese.
+    [InlineData("Alice 2024.6.5 9:07\nhi", "Alice 2024-06-05 09:07\nhi")]
+    [InlineData("王小明 2024.6.5 9:07\n好的", "王小明 2024-06-05 09:07\n好的")]
+    // A "$24" fragment between the date and the time is dropped whole: the time is 1:57.
+    [InlineData("好的\n张三 2026-06-26$241:57 明天见", "好的|张三 2026-06-26 1:57\n明天见")]
+    public void ChatFullText_KeepsHeadersAndTimes(string fullText, string expected) =>
+        Assert.Equal(expected.Split('|'), OcrLayoutService.BuildReadableBlocks(new OcrResult(fullText, [], "zh", true)));
+
+    [Theory]
     // One translated line per visual line; a line of two regions is split by words.
     [InlineData("Hallo Welt\nNächste\nAbsatz zwei", "Hallo|Welt|Nächste|Absatz zwei")]
     // A one-line translation is spread over the lines without losing words.

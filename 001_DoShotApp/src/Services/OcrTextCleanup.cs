@@ -398,7 +398,7 @@ internal static partial class OcrTextCleanup
     private static partial Regex DigitSpaceRegex();
 
     /// <summary>日期后紧贴「$数字」残片再接时间（2026-06-26$241:57）。</summary>
-    [GeneratedRegex(@"(\d{4}-\d{2}-\d{2})\s*\$\d{1,2}?(\d{1,2}:\d{2})")]
+    [GeneratedRegex(@"(\d{4}-\d{2}-\d{2})\s*\$\d{1,2}(\d{1,2}:\d{2})")]
     private static partial Regex StickyDateTimeRegex();
 
     [GeneratedRegex(@"(?m)(\d{4}-\d{2}-\d{2})[ \t]*\n[ \t]*([01]?\d|2[0-3])[ \t]*\n[ \t]*([0-5]?\d)(?=\n|$)")]
@@ -419,7 +419,8 @@ internal static partial class OcrTextCleanup
     private static partial Regex NameTimeBodyRegex();
 
     /// <summary>正文末尾紧贴下一条的 昵称 + 日期 + 时间（分组 1 为正文末字符）。</summary>
-    [GeneratedRegex(@"([^\n\s])((?:[\u4E00-\u9FFF]{2,16}|[A-Za-z][\w\-]{1,19})[ \t]+\d{4}-\d{2}-\d{2}[ \t]+\d{1,2}:\d{2})")]
+    /// <remarks>The name starts where its kind of character starts, never inside a run of them.</remarks>
+    [GeneratedRegex(@"([^\n\s])((?:(?<![\u4E00-\u9FFF])[\u4E00-\u9FFF]{2,16}|(?<![A-Za-z0-9_\-])[A-Za-z][\w\-]{1,19})[ \t]+\d{4}-\d{2}-\d{2}[ \t]+\d{1,2}:\d{2})")]
     private static partial Regex NextBubbleRegex();
 
     /// <summary>非空行紧接 昵称+日期+时间 → 补一空行（群聊/私聊气泡起点）。</summary>
