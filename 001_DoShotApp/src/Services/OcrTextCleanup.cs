@@ -398,7 +398,7 @@ internal static partial class OcrTextCleanup
     private static partial Regex DigitSpaceRegex();
 
     /// <summary>日期后紧贴「$数字」残片再接时间（2026-06-26$241:57）。</summary>
-    [GeneratedRegex(@"(\d{4}-\d{2}-\d{2})\s*\$\d{1,2}(\d{1,2}:\d{2})")]
+    [GeneratedRegex(@"(\d{4}-\d{2}-\d{2})\s*\$\d{1,2}?((?:[01]?\d|2[0-3]):\d{2})")]
     private static partial Regex StickyDateTimeRegex();
 
     [GeneratedRegex(@"(?m)(\d{4}-\d{2}-\d{2})[ \t]*\n[ \t]*([01]?\d|2[0-3])[ \t]*\n[ \t]*([0-5]?\d)(?=\n|$)")]
