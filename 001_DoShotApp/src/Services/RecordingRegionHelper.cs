@@ -42,7 +42,8 @@ internal static class RecordingRegionHelper
         src.Stretch = StretchMode.None;
         src.OutputSize = new ScreenSize(outW, outH);
 
-        return new ResolvedRegion(src, outW, outH, new ScreenRecorderLib.ScreenRect(cropX, cropY, outW, outH));
+        return new ResolvedRegion(src, outW, outH, new ScreenRecorderLib.ScreenRect(cropX, cropY, outW, outH),
+            new Rectangle(clip.X, clip.Y, outW, outH));
     }
 
     /// <summary>按分辨率 + 帧率 + DoShot 质量(30–100)计算画质导向码率。</summary>
@@ -106,5 +107,6 @@ internal static class RecordingRegionHelper
         DisplayRecordingSource Source,
         int OutputWidth,
         int OutputHeight,
-        ScreenRecorderLib.ScreenRect SourceCrop);
+        ScreenRecorderLib.ScreenRect SourceCrop,
+        Rectangle RecordedVirtual);
 }

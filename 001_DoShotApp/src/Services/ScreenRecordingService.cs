@@ -30,10 +30,9 @@ public static class ScreenRecordingService
         var resolved = RecordingRegionHelper.Resolve(regionVirtual);
         var width = resolved.OutputWidth;
         var height = resolved.OutputHeight;
-        // The part actually recorded: the chosen monitor's origin plus the crop, at the resolved
-        // size, which may be smaller and shifted if the region was clipped to one monitor.
-        var monitor = System.Windows.Forms.Screen.AllScreens.First(s => s.DeviceName == resolved.Source.DeviceName).Bounds;
-        var region = new Rectangle(monitor.X + (int)resolved.SourceCrop.Left, monitor.Y + (int)resolved.SourceCrop.Top, width, height);
+        // The part actually recorded, which may be smaller and shifted if the region was clipped
+        // to one monitor.
+        var region = resolved.RecordedVirtual;
 
         // Settings are clamped to 30–100 quality and 24–60 fps, the ranges ComputeBitrate is tuned
         // for.
